@@ -63,7 +63,7 @@ namespace TorriFen
         // through the user's own browser, since it usually refuses to run
         // inside a control.
         const string GoogleMarkerScript =
-            "if(location.hostname==='game.example'||location.hostname==='www.game.example')window.__vmkGoogleViaBrowser=1;";
+            "if(location.hostname==='torrifen.com'||location.hostname==='www.torrifen.com')window.__vmkGoogleViaBrowser=1;";
 
         readonly Options options;
         readonly DataPaths data;
@@ -260,7 +260,7 @@ namespace TorriFen
 
             // Navigation comes last so the document-created scripts and all the handlers are in
             // place for the very first page.
-            core.Navigate("https://game.example/index.html");
+            core.Navigate("https://torrifen.com/index.html");
         }
 
         // Only the game's own addresses open inside the window. Google's
@@ -276,8 +276,8 @@ namespace TorriFen
             // Only https on the two game host names counts as the game. Plain http on the same
             // host is sent out like any other link.
             bool gameOrigin = uri.Scheme == Uri.UriSchemeHttps
-                && (string.Equals(uri.Host, "game.example", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(uri.Host, "www.game.example", StringComparison.OrdinalIgnoreCase));
+                && (string.Equals(uri.Host, "torrifen.com", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(uri.Host, "www.torrifen.com", StringComparison.OrdinalIgnoreCase));
             // Checked before the origin test, so a Google authorize request is always caught here
             // and handed to StartGoogle.
             if (GoogleLogin.IsAuthorize(uri))
@@ -338,7 +338,7 @@ namespace TorriFen
             // Same address, page and parameter names the site's own login.js
             // reads after a normal Google redirect, so auth.html neither knows
             // nor cares that the launcher is the one who caught it.
-            try { view.CoreWebView2.Navigate((googleReturnPage ?? "https://game.example/auth.html") + "?" + query); }
+            try { view.CoreWebView2.Navigate((googleReturnPage ?? "https://torrifen.com/auth.html") + "?" + query); }
             catch (Exception ex) { Log.Error("google return", ex); }
 
             // The game's window comes back forward once the login is done.
@@ -522,7 +522,7 @@ namespace TorriFen
                 string name = Path.GetFileName(e.ResultFilePath ?? "");
                 // Both conditions must hold: a blob from the game's own origin, and a name
                 // matching PhotoName.
-                if (!source.StartsWith("blob:https://game.example/", StringComparison.Ordinal) || !PhotoName.IsMatch(name))
+                if (!source.StartsWith("blob:https://torrifen.com/", StringComparison.Ordinal) || !PhotoName.IsMatch(name))
                 {
                     e.Cancel = true; return;
                 }
