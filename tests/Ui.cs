@@ -31,7 +31,7 @@ namespace TorriFen.Tests
         static Ui()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
-            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(Home, "Desktop"));
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateDirectory(Path.Combine(Home, "Desktop")).FullName);
             Environment.SetEnvironmentVariable("XDG_PICTURES_DIR", Path.Combine(Home, "Pictures"));
             Server = new TestServer(ServerFiles);
             Environment.SetEnvironmentVariable("TORRIFEN_SERVER", Server.Origin);

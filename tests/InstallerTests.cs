@@ -1,0 +1,89 @@
+/*
+ * Install and legacy migration, each in a per-user data folder of its own. No dialog is shown:
+ * the install is not blocked by a running game, and the copy it starts is ended here by its id.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using Xunit;
+
+namespace TorriFen.Tests
+{
+    public class InstallerTests
+    {
+        const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\TorriFen";
+
+        static void InOwnDataHome(Action test)
+        {
+            var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Ui.Temp());
+            try { test(); }
+            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", before); }
+        }
+
+        static Process[] Running(string exe)
+        {
+            return Process.GetProcesses().Where(p =>
+            {
+                try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(exe); }
+                catch (Exception) { return false; }
+            }).ToArray();
+        }
+
+        [Fact]
+        public void InstallCopiesTheExeWritesShortcutsAndTheEntryAndStartsTheCopy()
+        {
+            InOwnDataHome(() =>
+            {
+                var workingDir = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = Ui.Temp();
+                var exe = Path.Combine(AppInfo.InstallDir, "TorriFen.exe");
+                Process[] started = { };
+                try
+                {
+                    Assert.True(Installer.ShouldInstall());
+                    Assert.True(Installer.InstallAndLaunch());
+                    Ui.Until(() => (started = Running(exe)).Length > 0);
+                    Assert.Equal(File.ReadAllBytes(typeof(Installer).Assembly.Location), File.ReadAllBytes(exe));
+                    // Mono has no Start-menu folder, so that shortcut lands in the working folder.
+                    foreach (var dir in new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.CurrentDirectory })
+                        Assert.Contains("target=" + exe, File.ReadAllText(Path.Combine(dir, "Hồn Việt Ký.lnk")));
+                    using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey))
+                    {
+                        Assert.Equal("\"" + exe + "\" --uninstall", key.GetValue("UninstallString"));
+                        Assert.Equal("1.3.0", key.GetValue("DisplayVersion"));
+                    }
+                }
+                finally
+                {
+                    foreach (var process in started) process.Kill();
+                    Environment.CurrentDirectory = workingDir;
+                    Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+                }
+            });
+        }
+
+        [Fact]
+        public void MigrationMovesLegacyDataOnlyWhenThereIsNoneAndRemovesTheOldInstall()
+        {
+            InOwnDataHome(() =>
+            {
+                Directory.CreateDirectory(Legacy.DataDir);
+                File.WriteAllText(Path.Combine(Legacy.DataDir, "window.txt"), "old");
+                Directory.CreateDirectory(Legacy.InstallDir);
+                Installer.MigrateLegacy();
+                Assert.Equal("old", File.ReadAllText(Path.Combine(AppInfo.DefaultDataDir, "window.txt")));
+                Assert.False(Directory.Exists(Legacy.DataDir));
+                Assert.False(Directory.Exists(Legacy.InstallDir));
+
+                Directory.CreateDirectory(Legacy.DataDir);
+                File.WriteAllText(Path.Combine(Legacy.DataDir, "window.txt"), "older");
+                Installer.MigrateLegacy();
+                Assert.Equal("old", File.ReadAllText(Path.Combine(AppInfo.DefaultDataDir, "window.txt")));
+                Assert.Equal("older", File.ReadAllText(Path.Combine(Legacy.DataDir, "window.txt")));
+            });
+        }
+    }
+}
