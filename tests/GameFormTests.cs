@@ -32,17 +32,29 @@ namespace TorriFen.Tests
         }
 
         [Fact]
-        public void SelfTestInNetworkModeReportsTakesAScreenshotAndCloses()
+        public void SelfTestReportsTakesAScreenshotAndCloses()
         {
             var data = Ui.Temp();
-            var report = SelfTest(data, "network", "--network");
+            var report = SelfTest(data, "launcher");
             Assert.Equal(true, report["navigationOk"]);
             Assert.Equal(true, report["timedOut"]);
-            Assert.False(report.ContainsKey("stats"));
+            Assert.Equal("ben-dua-5e1f0a2c9b7d", report["release"]);
             Assert.Contains("navigationCompleted", ((Dictionary<string, object>)report["marks"]).Keys);
-            var png = File.ReadAllBytes(Path.Combine(data, "out", "screenshot-network.png"));
+            var png = File.ReadAllBytes(Path.Combine(data, "out", "screenshot-launcher.png"));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
-            lock (Ui.Server.Requests) Assert.Contains("/assets/style.css", Ui.Server.Requests);
+        }
+
+        [Fact]
+        public void NetworkModeLeavesEveryRequestToTheServer()
+        {
+            var data = Ui.Temp();
+            Func<int> pagesAsked = () => { lock (Ui.Server.Requests) return Ui.Server.Requests.Count(r => r == "/index.html"); };
+            var before = pagesAsked();
+            var form = Ui.Open(data, "--network");
+            Ui.Drive(Ui.Core(form), "navigate https://torrifen.com/index.html");
+            Assert.Equal(before + 2, pagesAsked());
+            Assert.DoesNotContain("release", Ui.LogText(data));
+            Ui.Close(form);
         }
 
         [Fact]
