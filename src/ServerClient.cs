@@ -63,13 +63,13 @@ namespace TorriFen
 
         async Task<string> GetVersionAsync(int timeoutMs)
         {
-            var version = Field(await GetTextAsync("/version.json", timeoutMs), "version") as string;
+            var version = Field(Json(await GetTextAsync("/version.json", timeoutMs)), "version") as string;
             return ReleaseInfo.IsVersion(version) ? version : null;
         }
 
         async Task<bool?> GetMaintenanceAsync(int timeoutMs)
         {
-            var value = Field(await GetTextAsync("/maintenance.json", timeoutMs), "maintenance");
+            var value = Field(Json(await GetTextAsync("/maintenance.json", timeoutMs)), "maintenance");
             return value is bool ? (bool?)value : null;
         }
 
@@ -97,9 +97,9 @@ namespace TorriFen
         /// </summary>
         public async Task<LauncherUpdate> GetLauncherUpdateAsync(int timeoutMs)
         {
-            var text = await GetTextAsync("/launcher.json", timeoutMs);
-            var version = Field(text, "version") as string;
-            var url = Field(text, "url") as string;
+            var json = Json(await GetTextAsync("/launcher.json", timeoutMs));
+            var version = Field(json, "version") as string;
+            var url = Field(json, "url") as string;
             Uri uri;
             if (version == null || AppInfo.CompareVersions(version, "1.3.0") <= 0
                 || !Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps)
@@ -141,20 +141,18 @@ namespace TorriFen
         }
 
         /// <summary>
-        /// One field of a JSON object, or null when the text is missing, not an object or not JSON.
+        /// The JSON object in the text, or null when the text is missing, not an object or not JSON.
         /// </summary>
-        static object Field(string json, string name)
+        static Dictionary<string, object> Json(string text)
         {
-            try
-            {
-                var root = json == null ? null : new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
-                object value;
-                return root != null && root.TryGetValue(name, out value) ? value : null;
-            }
-            catch (Exception)
-            {
-                return null;
-            }
+            try { return text == null ? null : new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>; }
+            catch (Exception) { return null; }
+        }
+
+        static object Field(Dictionary<string, object> json, string name)
+        {
+            object value;
+            return json != null && json.TryGetValue(name, out value) ? value : null;
         }
 
         public void Dispose()
