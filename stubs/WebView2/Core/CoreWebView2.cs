@@ -122,7 +122,7 @@ namespace Microsoft.Web.WebView2.Core
             if (starting.Cancel)
             {
                 Console.WriteLine("navigation " + uri + " cancelled");
-                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled, 0));
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
                 return;
             }
             Source = uri;
@@ -144,8 +144,7 @@ namespace Microsoft.Web.WebView2.Core
             var ok = document != null && document.Item1 >= 200 && document.Item1 < 400;
             Console.WriteLine("navigation " + uri + (ok ? " ok" : " failed"));
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok,
-                document == null ? CoreWebView2WebErrorStatus.CannotConnect : CoreWebView2WebErrorStatus.Unknown,
-                document == null ? 0 : document.Item1));
+                document == null ? CoreWebView2WebErrorStatus.CannotConnect : CoreWebView2WebErrorStatus.Unknown));
         }
 
         static CoreWebView2WebResourceContext ContextOf(string path)
@@ -200,7 +199,7 @@ namespace Microsoft.Web.WebView2.Core
                     using (var response = await Http.SendAsync(message))
                     {
                         var body = await response.Content.ReadAsByteArrayAsync();
-                        var view = new CoreWebView2WebResourceResponseView((int)response.StatusCode, response.ReasonPhrase, body);
+                        var view = new CoreWebView2WebResourceResponseView((int)response.StatusCode, body);
                         foreach (var header in response.Headers.Concat(response.Content.Headers))
                             view.Headers.Values[header.Key] = string.Join(", ", header.Value);
                         Console.WriteLine("request " + uri + " " + view.StatusCode + " network");
@@ -269,7 +268,6 @@ namespace Microsoft.Web.WebView2.Core
                 Console.WriteLine("download " + uri + ": cancelled");
                 return;
             }
-            operation.ResultFilePath = starting.ResultFilePath;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(starting.ResultFilePath));

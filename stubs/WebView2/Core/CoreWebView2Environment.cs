@@ -13,10 +13,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         static string loaderFolder;
 
-        CoreWebView2Environment(string userDataFolder) { UserDataFolder = userDataFolder; }
-
-        public string UserDataFolder { get; }
-
         public static void SetLoaderDllFolderPath(string folderPath) { loaderFolder = folderPath; }
 
         public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null,
@@ -30,21 +26,15 @@ namespace Microsoft.Web.WebView2.Core
             }
             userDataFolder = userDataFolder ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebView2");
             Directory.CreateDirectory(userDataFolder);
-            return new CoreWebView2Environment(userDataFolder);
+            return new CoreWebView2Environment();
         }
 
         /// <summary>
-        /// An answer for WebResourceRequested; headers come as "Name: value" lines.
+        /// An answer for WebResourceRequested. Only its status and content are read here.
         /// </summary>
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
         {
-            var response = new CoreWebView2WebResourceResponse { Content = content, StatusCode = statusCode, ReasonPhrase = reasonPhrase };
-            foreach (var line in (headers ?? "").Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                var colon = line.IndexOf(':');
-                if (colon > 0) response.Headers.Values[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
-            }
-            return response;
+            return new CoreWebView2WebResourceResponse { Content = content, StatusCode = statusCode };
         }
     }
 }

@@ -81,7 +81,6 @@ namespace Microsoft.Web.WebView2.Core
         internal readonly Dictionary<string, string> Values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public bool Contains(string name) { return Values.ContainsKey(name); }
-        public string GetHeader(string name) { string value; return Values.TryGetValue(name, out value) ? value : null; }
         public void SetHeader(string name, string value) { Values[name] = value; }
     }
 
@@ -107,8 +106,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         public Stream Content { get; set; }
         public int StatusCode { get; set; }
-        public string ReasonPhrase { get; set; }
-        public CoreWebView2HttpResponseHeaders Headers { get; } = new CoreWebView2HttpResponseHeaders();
     }
 
     /// <summary>A response that came over the network, as WebResourceResponseReceived shows it.</summary>
@@ -116,15 +113,13 @@ namespace Microsoft.Web.WebView2.Core
     {
         readonly byte[] body;
 
-        internal CoreWebView2WebResourceResponseView(int status, string reason, byte[] body)
+        internal CoreWebView2WebResourceResponseView(int status, byte[] body)
         {
             StatusCode = status;
-            ReasonPhrase = reason;
             this.body = body;
         }
 
         public int StatusCode { get; }
-        public string ReasonPhrase { get; }
         public CoreWebView2HttpResponseHeaders Headers { get; } = new CoreWebView2HttpResponseHeaders();
 
         public Task<Stream> GetContentAsync() { return Task.FromResult<Stream>(new MemoryStream(body, false)); }
@@ -170,16 +165,14 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool success, CoreWebView2WebErrorStatus status, int httpStatus)
+        internal CoreWebView2NavigationCompletedEventArgs(bool success, CoreWebView2WebErrorStatus status)
         {
             IsSuccess = success;
             WebErrorStatus = status;
-            HttpStatusCode = httpStatus;
         }
 
         public bool IsSuccess { get; }
         public CoreWebView2WebErrorStatus WebErrorStatus { get; }
-        public int HttpStatusCode { get; }
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -219,7 +212,6 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2DownloadOperation(string uri) { Uri = uri; }
 
         public string Uri { get; }
-        public string ResultFilePath { get; internal set; }
         public CoreWebView2DownloadState State { get; internal set; }
         public CoreWebView2DownloadInterruptReason InterruptReason { get; internal set; }
         public event EventHandler<object> StateChanged;
