@@ -49,8 +49,6 @@ namespace TorriFen
         public static bool InstallAndLaunch()
         {
             var paths = new DataPaths(AppInfo.DefaultDataDir);
-            // The log opens before any work, so later failures are recorded.
-            Log.Open(paths.Logs);
             // Both mutex names are checked because migration moves the legacy data folder and
             // deletes the legacy install.
             if (IsRunning(paths.Root, "TorriFen")
@@ -66,6 +64,9 @@ namespace TorriFen
                 // Runs before the version check, so migration also happens when a newer install is
                 // only started.
                 MigrateLegacy();
+                // The log opens only now, since creating its folder would keep MigrateLegacy from
+                // moving the legacy data; later failures are still recorded.
+                Log.Open(paths.Logs);
 
                 var installed = InstalledVersion();
                 // A result above 0 means the installed version is newer. Example: "1.4.0" is

@@ -1,11 +1,14 @@
 /*
- * Install and legacy migration, each in a per-user data folder of its own. No dialog is shown:
- * the install is not blocked by a running game, and the copy it starts is ended here by its id.
+ * Install, uninstall and legacy migration, each in a per-user data folder of its own. The install
+ * is not blocked by a running game, and the copy it starts is ended here by its id; the uninstall's
+ * dialogs are answered here, and none is left open.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -43,8 +46,12 @@ namespace TorriFen.Tests
                 Process[] started = { };
                 try
                 {
+                    Directory.CreateDirectory(Legacy.DataDir);
+                    File.WriteAllText(Path.Combine(Legacy.DataDir, "window.txt"), "old");
                     Assert.True(Installer.ShouldInstall());
                     Assert.True(Installer.InstallAndLaunch());
+                    Assert.Equal("old", File.ReadAllText(Path.Combine(AppInfo.DefaultDataDir, "window.txt")));
+                    Assert.False(Directory.Exists(Legacy.DataDir));
                     Ui.Until(() => (started = Running(exe)).Length > 0);
                     Assert.Equal(File.ReadAllBytes(typeof(Installer).Assembly.Location), File.ReadAllBytes(exe));
                     // Mono has no Start-menu folder, so that shortcut lands in the working folder.
@@ -59,6 +66,55 @@ namespace TorriFen.Tests
                 finally
                 {
                     foreach (var process in started) process.Kill();
+                    Environment.CurrentDirectory = workingDir;
+                    Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+                }
+            });
+        }
+
+        /// <summary>Runs Uninstall as the program does, answering each dialog it opens in turn.</summary>
+        static bool Uninstall(params DialogResult[] answers)
+        {
+            var uninstall = Task.Run(() => Ui.Run(() => Installer.Uninstall()));
+            Form box = null;
+            foreach (var answer in answers)
+            {
+                var last = box;
+                Ui.Until(() => (box = Ui.Run(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && f != last))) != null);
+                Ui.Run(() => box.DialogResult = answer);
+            }
+            Assert.True(uninstall.Wait(30000));
+            Assert.Empty(Ui.Run(() => Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToArray()));
+            return uninstall.Result;
+        }
+
+        [Fact]
+        public void UninstallKeepsEverythingOnNoAndRemovesTheShortcutsAndTheEntryOnYes()
+        {
+            InOwnDataHome(() =>
+            {
+                var workingDir = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = Ui.Temp();
+                var exe = Path.Combine(AppInfo.InstallDir, "TorriFen.exe");
+                var shortcuts = new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.CurrentDirectory }
+                    .Select(dir => Path.Combine(dir, "Hồn Việt Ký.lnk")).ToArray();
+                try
+                {
+                    Assert.True(Installer.InstallAndLaunch());
+                    Process[] started = { };
+                    Ui.Until(() => (started = Running(exe)).Length > 0);
+                    foreach (var process in started) process.Kill();
+
+                    Assert.False(Uninstall(DialogResult.No));
+                    Assert.All(shortcuts, file => Assert.True(File.Exists(file)));
+                    using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.NotNull(key);
+
+                    Assert.True(Uninstall(DialogResult.Yes, DialogResult.OK));
+                    Assert.All(shortcuts, file => Assert.False(File.Exists(file)));
+                    using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.Null(key);
+                }
+                finally
+                {
                     Environment.CurrentDirectory = workingDir;
                     Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
                 }
