@@ -35,24 +35,42 @@ namespace TorriFen.Tests
             }).ToArray();
         }
 
+        /// <summary>
+        /// Installs from a temporary working folder, waits for the started copy, runs the test on the
+        /// installed exe's path, then ends the copy and removes the uninstall entry.
+        /// </summary>
+        static void Installed(Action<string> test)
+        {
+            var workingDir = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Ui.Temp();
+            var exe = Path.Combine(AppInfo.InstallDir, "TorriFen.exe");
+            Process[] started = { };
+            try
+            {
+                Assert.True(Installer.InstallAndLaunch());
+                Ui.Until(() => (started = Running(exe)).Length > 0);
+                test(exe);
+            }
+            finally
+            {
+                foreach (var process in started) process.Kill();
+                Environment.CurrentDirectory = workingDir;
+                Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+            }
+        }
+
         [Fact]
         public void InstallCopiesTheExeWritesShortcutsAndTheEntryAndStartsTheCopy()
         {
             InOwnDataHome(() =>
             {
-                var workingDir = Environment.CurrentDirectory;
-                Environment.CurrentDirectory = Ui.Temp();
-                var exe = Path.Combine(AppInfo.InstallDir, "TorriFen.exe");
-                Process[] started = { };
-                try
+                Directory.CreateDirectory(Legacy.DataDir);
+                File.WriteAllText(Path.Combine(Legacy.DataDir, "window.txt"), "old");
+                Assert.True(Installer.ShouldInstall());
+                Installed(exe =>
                 {
-                    Directory.CreateDirectory(Legacy.DataDir);
-                    File.WriteAllText(Path.Combine(Legacy.DataDir, "window.txt"), "old");
-                    Assert.True(Installer.ShouldInstall());
-                    Assert.True(Installer.InstallAndLaunch());
                     Assert.Equal("old", File.ReadAllText(Path.Combine(AppInfo.DefaultDataDir, "window.txt")));
                     Assert.False(Directory.Exists(Legacy.DataDir));
-                    Ui.Until(() => (started = Running(exe)).Length > 0);
                     Assert.Equal(File.ReadAllBytes(typeof(Installer).Assembly.Location), File.ReadAllBytes(exe));
                     // Mono has no Start-menu folder, so that shortcut lands in the working folder.
                     foreach (var dir in new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.CurrentDirectory })
@@ -62,13 +80,7 @@ namespace TorriFen.Tests
                         Assert.Equal("\"" + exe + "\" --uninstall", key.GetValue("UninstallString"));
                         Assert.Equal("1.3.0", key.GetValue("DisplayVersion"));
                     }
-                }
-                finally
-                {
-                    foreach (var process in started) process.Kill();
-                    Environment.CurrentDirectory = workingDir;
-                    Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
-                }
+                });
             });
         }
 
@@ -91,34 +103,18 @@ namespace TorriFen.Tests
         [Fact]
         public void UninstallKeepsEverythingOnNoAndRemovesTheShortcutsAndTheEntryOnYes()
         {
-            InOwnDataHome(() =>
+            InOwnDataHome(() => Installed(exe =>
             {
-                var workingDir = Environment.CurrentDirectory;
-                Environment.CurrentDirectory = Ui.Temp();
-                var exe = Path.Combine(AppInfo.InstallDir, "TorriFen.exe");
                 var shortcuts = new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.CurrentDirectory }
                     .Select(dir => Path.Combine(dir, "Hồn Việt Ký.lnk")).ToArray();
-                try
-                {
-                    Assert.True(Installer.InstallAndLaunch());
-                    Process[] started = { };
-                    Ui.Until(() => (started = Running(exe)).Length > 0);
-                    foreach (var process in started) process.Kill();
+                Assert.False(Uninstall(DialogResult.No));
+                Assert.All(shortcuts, file => Assert.True(File.Exists(file)));
+                using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.NotNull(key);
 
-                    Assert.False(Uninstall(DialogResult.No));
-                    Assert.All(shortcuts, file => Assert.True(File.Exists(file)));
-                    using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.NotNull(key);
-
-                    Assert.True(Uninstall(DialogResult.Yes, DialogResult.OK));
-                    Assert.All(shortcuts, file => Assert.False(File.Exists(file)));
-                    using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.Null(key);
-                }
-                finally
-                {
-                    Environment.CurrentDirectory = workingDir;
-                    Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
-                }
-            });
+                Assert.True(Uninstall(DialogResult.Yes, DialogResult.OK));
+                Assert.All(shortcuts, file => Assert.False(File.Exists(file)));
+                using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.Null(key);
+            }));
         }
 
         [Fact]
