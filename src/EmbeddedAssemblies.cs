@@ -99,11 +99,19 @@ namespace TorriFen
                 var temp = path + "." + Guid.NewGuid().ToString("N") + ".part";
                 File.WriteAllBytes(temp, bytes);
                 // Write to a temp file first so a partially written loader is never observed at the final path.
-                if (File.Exists(path))
+                try
                 {
-                    File.Delete(path);
+                    if (File.Exists(path))
+                    {
+                        File.Delete(path);
+                    }
+                    File.Move(temp, path);
                 }
-                File.Move(temp, path);
+                catch (IOException) when (File.Exists(path) && new FileInfo(path).Length == bytes.Length)
+                {
+                    // Another process put the same loader there first, so this copy is not needed.
+                    File.Delete(temp);
+                }
             }
             // The caller gets the folder, not the file path, and Program hands it to GameForm.
             return directory;

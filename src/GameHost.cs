@@ -568,7 +568,7 @@ namespace TorriFen
                 if (version == null)
                     return;
                 if (await Task.Run(() => store.SavePage(version, path, html, false)))
-                    Stats.PagesSaved++;
+                    Interlocked.Increment(ref Stats.PagesSaved);
                 // A page of a new release makes that version active but unconfirmed, so versioned
                 // scripts are not frozen until a probe confirms the version.
                 if (version != activeVersion)
@@ -578,9 +578,9 @@ namespace TorriFen
                     await EnsureReleaseAsync(version);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // The cached page stays as it was.
+                Log.Error("capture " + path, ex);
             }
         }
 

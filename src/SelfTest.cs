@@ -27,7 +27,7 @@ namespace TorriFen
         /// window.__vmk for DOM content loaded, for the first time an auth-panel element appears in
         /// the tree, and for the ben-dua:ready event.
         /// </summary>
-        const string MarkScript = @"(function(){var w=window.__vmk={};var t=function(){return performance.timeOrigin+performance.now()};document.addEventListener('DOMContentLoaded',function(){w.dcl=t();new MutationObserver(function(){if(!w.auth&&document.querySelector('.auth-panel'))w.auth=t()}).observe(document.documentElement,{childList:true,subtree:true})});addEventListener('ben-dua:ready',function(){w.ready=t()});})();";
+        const string MarkScript = @"(function(){var w=window.__vmk={};var t=function(){return performance.timeOrigin+performance.now()};document.addEventListener('DOMContentLoaded',function(){w.dcl=t();var seen=function(){if(!w.auth&&document.querySelector('.auth-panel'))w.auth=t()};seen();new MutationObserver(seen).observe(document.documentElement,{childList:true,subtree:true})});addEventListener('ben-dua:ready',function(){w.ready=t()});})();";
 
         /// <summary>
         /// Returns a JSON string in which missing marks read as 0. An element counts as shown only
