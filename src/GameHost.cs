@@ -275,7 +275,7 @@ namespace TorriFen
             // failed.
             await Task.WhenAll(live, maintenance);
             string version = live.Result;
-            bool? frozen = maintenance.Result;
+            bool? underMaintenance = maintenance.Result;
             // A failed manifest confirms nothing: scripts must not be frozen
             // on a cached copy of a release that may have changed.
             activeConfirmed = version != null;
@@ -292,7 +292,7 @@ namespace TorriFen
             activeVersion = version;
             // Under maintenance the page comes from the network; with no
             // answer, so does it whenever the release was confirmed.
-            if (frozen == null ? activeConfirmed : frozen.Value)
+            if (underMaintenance == null ? activeConfirmed : underMaintenance.Value)
                 return null;
             byte[] page = store.ReadPage(version, path);
             // IsLooping is reached only when a disk copy exists, so only disk serves count toward

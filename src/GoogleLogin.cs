@@ -17,11 +17,11 @@ namespace TorriFen {
         static readonly Regex Challenge=new Regex("^[A-Za-z0-9_-]{43,128}$",RegexOptions.CultureInvariant);
         static readonly Regex Code=new Regex("^[A-Za-z0-9-]{8,128}$",RegexOptions.CultureInvariant);
         static readonly Regex ErrorCode=new Regex("^[a-z_]{1,64}$",RegexOptions.CultureInvariant);
-        static bool GameHost(Uri uri){
+        static bool IsGameHost(Uri uri){
             return uri!=null&&uri.Scheme==Uri.UriSchemeHttps&&uri.IsDefaultPort&&string.IsNullOrEmpty(uri.UserInfo)
                 &&(string.Equals(uri.Host,"torrifen.com",StringComparison.OrdinalIgnoreCase)||string.Equals(uri.Host,"www.torrifen.com",StringComparison.OrdinalIgnoreCase));
         }
-        public static bool IsAuthorize(Uri uri){return GameHost(uri)&&uri.AbsolutePath=="/auth/v1/authorize";}
+        public static bool IsAuthorize(Uri uri){return IsGameHost(uri)&&uri.AbsolutePath=="/auth/v1/authorize";}
         /// The client's authorize URL with the native return page swapped in.
         /// Nothing from the request is trusted except provider, verifier and host;
         /// redirect_to, scopes, state and origins are dropped.
@@ -36,7 +36,7 @@ namespace TorriFen {
                 +"&code_challenge_method=s256&redirect_to="+Uri.EscapeDataString(redirect);
         }
         public static string ReturnPage(Uri authorize){
-            return "https://"+(GameHost(authorize)?authorize.Host.ToLowerInvariant():"torrifen.com")+"/auth.html";
+            return "https://"+(IsGameHost(authorize)?authorize.Host.ToLowerInvariant():"torrifen.com")+"/auth.html";
         }
         public static string ReturnQuery(string query){
             var code=Param(query,"code");

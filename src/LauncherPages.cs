@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 
 namespace TorriFen
 {
-    // Launcher manifest of page hashes and exact file hashes for one release version.
+    // Launcher manifest of page HTML and exact file hashes for one release version.
     internal sealed class LauncherPages
     {
         public readonly string Version;
@@ -54,16 +54,16 @@ namespace TorriFen
                 var pages = new Dictionary<string, string>(StringComparer.Ordinal);
                 foreach (var pair in (Dictionary<string, object>)pageObject)
                 {
-                    var hash = pair.Value as string;
+                    var html = pair.Value as string;
                     // Classify is called without a release, so only the fixed page list counts.
                     // Other keys and non-string values are skipped one by one, not treated as a
                     // failed parse, and page values are not checked against the hash pattern.
                     var kind = Routing.Classify(pair.Key, null);
-                    if (hash != null && kind == AssetKind.Page)
+                    if (html != null && kind == AssetKind.Page)
                     {
                         // "/" is stored under "/index.html", so if both appear they land on one
                         // entry and whichever is enumerated last wins.
-                        pages[Routing.PageFile(pair.Key)] = hash;
+                        pages[Routing.PageFile(pair.Key)] = html;
                     }
                 }
                 object fileObject;

@@ -165,15 +165,15 @@ namespace TorriFen
                 var artMap = new Dictionary<string, string>(StringComparer.Ordinal);
                 foreach (var pair in artObject)
                 {
-                    var path = pair.Value as string;
+                    var hash = pair.Value as string;
                     // Every art key must start with "/" and every value must match HashPattern, or
                     // the whole parse fails.
                     if (!pair.Key.StartsWith("/", StringComparison.Ordinal)
-                        || path == null || !HashPattern.IsMatch(path))
+                        || hash == null || !HashPattern.IsMatch(hash))
                     {
                         return null;
                     }
-                    artMap[pair.Key] = path;
+                    artMap[pair.Key] = hash;
                 }
                 // An empty ART table counts as a failed parse, while an empty FILES list is
                 // accepted.
