@@ -1,11 +1,6 @@
 /*
  * Lists the six resource kinds as one enum.
  */
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace TorriFen
 {
     enum AssetKind

@@ -1,7 +1,7 @@
 /*
  * Hosts the game in a WebView2 control inside a resizable window and controls everything that
  * tries to leave it. Startup runs from OnShown into StartAsync, which creates the WebView2
- * environment and, unless run with --network-only, attaches GameHost to serve the pages. It then
+ * environment and, unless run with --network, attaches GameHost to serve the pages. It then
  * wires the navigation, popup, crash, download and full-screen handlers, injects the page scripts
  * and finally navigates to the game's start page. Navigations away from the game's host are
  * cancelled and sent to the default browser. Google sign-in is rewritten to return to a
@@ -27,7 +27,7 @@ namespace TorriFen
         /// Shared by the form's background, the view's default background and local pages, so all
         /// three match before any content draws.
         /// </summary>
-        static readonly System.Drawing.Color Night = System.Drawing.Color.FromArgb(0x17, 0x14, 0x3C);
+        static readonly Color Night = Color.FromArgb(0x17, 0x14, 0x3C);
         /// <summary>
         /// Minimum spacing between two external opens. OpenExternalLink drops any request that
         /// arrives sooner than this after the last one that went through.
@@ -77,7 +77,7 @@ namespace TorriFen
         /// </summary>
         readonly System.Collections.Generic.Queue<DateTime> crashReloads = new System.Collections.Generic.Queue<DateTime>();
         /// <summary>
-        /// Null under --network-only, and until StartAsync attaches it. Every use checks for null.
+        /// Null under --network, and until StartAsync attaches it. Every use checks for null.
         /// </summary>
         GameHost host;
         SelfTest selfTest;
@@ -143,8 +143,8 @@ namespace TorriFen
             await StartAsync();
         }
 
-        // Without --network-only the game host serves the pages. With
-        // --network-only the view is a bare bridge to the live site and
+        // Without --network the game host serves the pages. With
+        // --network the view is a bare bridge to the live site and
         // every file comes from the network.
         async System.Threading.Tasks.Task StartAsync()
         {
@@ -221,7 +221,7 @@ namespace TorriFen
                 {
                     view.DefaultBackgroundColor = local
                         ? Night
-                        : System.Drawing.Color.White;
+                        : Color.White;
                 };
                 host.Attach();
             }
@@ -456,14 +456,14 @@ namespace TorriFen
 
             // Builds a bar along the top holding the message, a button that opens update.Url in
             // the browser, and a close button that removes and disposes the bar.
-            var bar = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = System.Drawing.Color.FromArgb(0xFF, 0xF1, 0xCF) };
+            var bar = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = Color.FromArgb(0xFF, 0xF1, 0xCF) };
             var label = new Label
             {
                 Text = "Đã có Hồn Việt Ký " + update.Version + ". Tải bản mới, đóng game rồi chạy file vừa tải để cập nhật.",
                 AutoSize = false,
                 Dock = DockStyle.Fill,
-                TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
-                ForeColor = System.Drawing.Color.FromArgb(0x28, 0x4B, 0x35),
+                TextAlign = ContentAlignment.MiddleLeft,
+                ForeColor = Color.FromArgb(0x28, 0x4B, 0x35),
                 Padding = new Padding(10, 0, 0, 0)
             };
             var open = new Button { Text = "Tải bản mới", Dock = DockStyle.Right, Width = 110 };

@@ -292,7 +292,7 @@ namespace TorriFen
                 {
                     if (!(ex is IOException) && !(ex is UnauthorizedAccessException)) throw;
                     if (i == attempts - 1) throw;
-                    System.Threading.Thread.Sleep(500);
+                    Thread.Sleep(500);
                 }
             }
         }

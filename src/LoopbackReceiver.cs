@@ -40,7 +40,7 @@ namespace TorriFen {
             // A period of -1 ms makes the timer fire only once; Dispose then stops the listener,
             // which ends AcceptLoop.
             expiry=new Timer(delegate{Dispose();},null,lifetime,TimeSpan.FromMilliseconds(-1));
-            System.Threading.Tasks.Task.Run((Func<System.Threading.Tasks.Task>)AcceptLoop);
+            System.Threading.Tasks.Task.Run(AcceptLoop);
         }
         async System.Threading.Tasks.Task AcceptLoop(){
             while(Volatile.Read(ref disposed)==0){
