@@ -36,6 +36,16 @@ namespace TorriFen.Tests
         }
 
         /// <summary>
+        /// The desktop shortcut and the Start-menu one. Mono has no Start-menu folder, so that
+        /// shortcut lands in the working folder.
+        /// </summary>
+        static string[] Shortcuts()
+        {
+            return new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.CurrentDirectory }
+                .Select(dir => Path.Combine(dir, "Hồn Việt Ký.lnk")).ToArray();
+        }
+
+        /// <summary>
         /// Installs from a temporary working folder, waits for the started copy, runs the test on the
         /// installed exe's path, then ends the copy and removes the uninstall entry.
         /// </summary>
@@ -72,9 +82,8 @@ namespace TorriFen.Tests
                     Assert.Equal("old", File.ReadAllText(Path.Combine(AppInfo.DefaultDataDir, "window.txt")));
                     Assert.False(Directory.Exists(Legacy.DataDir));
                     Assert.Equal(File.ReadAllBytes(typeof(Installer).Assembly.Location), File.ReadAllBytes(exe));
-                    // Mono has no Start-menu folder, so that shortcut lands in the working folder.
-                    foreach (var dir in new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.CurrentDirectory })
-                        Assert.Contains("target=" + exe, File.ReadAllText(Path.Combine(dir, "Hồn Việt Ký.lnk")));
+                    foreach (var shortcut in Shortcuts())
+                        Assert.Contains("target=" + exe, File.ReadAllText(shortcut));
                     using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey))
                     {
                         Assert.Equal("\"" + exe + "\" --uninstall", key.GetValue("UninstallString"));
@@ -105,8 +114,7 @@ namespace TorriFen.Tests
         {
             InOwnDataHome(() => Installed(exe =>
             {
-                var shortcuts = new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.CurrentDirectory }
-                    .Select(dir => Path.Combine(dir, "Hồn Việt Ký.lnk")).ToArray();
+                var shortcuts = Shortcuts();
                 Assert.False(Uninstall(DialogResult.No));
                 Assert.All(shortcuts, file => Assert.True(File.Exists(file)));
                 using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.NotNull(key);
